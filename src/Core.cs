@@ -5,6 +5,10 @@ using Il2Cpp;
 using Il2CppActiveRagdoll;
 using Il2CppHurricaneVR.Framework.Core.Grabbers;
 
+// The loader creates Core from this; with no developer and game name the mod is universal.
+[assembly: MelonInfo(typeof(PochitaTrueForm.Core), "Pochita True Form", "0.3.0", "Pochita True Form")]
+[assembly: MelonGame]
+
 namespace PochitaTrueForm
 {
     /// <summary>
