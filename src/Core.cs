@@ -237,6 +237,7 @@ namespace PochitaTrueForm
             // Cleanup runs before the menu check, so leaving for a menu also undoes the
             // transformation.
             CleanupAll();
+            Extras.SceneReset();
             if (sceneName == "MainMenuScene" || sceneName == "IntroScene")
             {
                 return;
@@ -292,6 +293,7 @@ namespace PochitaTrueForm
         public override void OnLateUpdate()
         {
             LateChains();
+            HeightCore.Instance?.OnFrame();
         }
 
         public override void OnFixedUpdate()
@@ -3131,13 +3133,18 @@ namespace PochitaTrueForm
         {
             ReleaseChains();
             StopMusic();
-            // Any scaled height is put back to 1 before the scene's objects are dropped.
+            // Any scaled height is put back to 1. After a level change the scaled body is already
+            // gone and the new rig is at 1, so only the factor is reset.
             if (Mathf.Abs(HeightCore.Current - 1f) > 0.01f)
             {
-                var b = HeightCore.FindBody();
+                var b = HeightCore.Body;
                 if (b != null)
                 {
                     HeightCore.SetScale(b, 1f);
+                }
+                else
+                {
+                    HeightCore.Current = 1f;
                 }
                 _scaled = false;
             }

@@ -60,6 +60,16 @@ namespace PochitaTrueForm
             _cat.SaveToFile(false);
         }
 
+        /// <summary>
+        /// The per-frame work: the diagnostics, the body watchdog and the wrist bars while big.
+        /// </summary>
+        internal void OnFrame()
+        {
+            LogArmDiag();
+            WatchBody();
+            Extras.FollowBars();
+        }
+
         private float _diagTimer;
         private float _badTime;
         private float _cooldown;
