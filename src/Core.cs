@@ -2663,17 +2663,18 @@ namespace PochitaTrueForm
             }
             float idleTarget = 0f;
             float revTarget = 0f;
-            // Only the rev loop ever gets volume. Volumes move 3 per second, so 0 to 0.8 takes
-            // about 0.27 s.
+            // The loops move toward RevVolume while revving and IdleVolume otherwise, floored at 0
+            // as the start and stop volumes are. Volumes move 3 per second, so 0 to 0.75 takes
+            // 0.25 s.
             if (_mode == ModeOn && _engineDelay <= 0f)
             {
                 if (_rev)
                 {
-                    revTarget = 0.8f;
+                    revTarget = Mathf.Max(0f, _volRev.Value);
                 }
                 else
                 {
-                    idleTarget = 0f;
+                    idleTarget = Mathf.Max(0f, _volIdle.Value);
                 }
             }
             _idleAudio.volume = Mathf.MoveTowards(_idleAudio.volume, idleTarget, dt * 3f);
