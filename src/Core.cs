@@ -2000,7 +2000,7 @@ namespace PochitaTrueForm
                 bool dead = false;
                 try
                 {
-                    dead = c.enemy == null || c.enemy.isDead;
+                    dead = !c.wallHook && (c.enemy == null || c.enemy.isDead);
                 }
                 catch
                 {
@@ -2014,8 +2014,8 @@ namespace PochitaTrueForm
                     // arrived and is let go.
                     stuck = (c.enemy.upperChest.transform.position - pull).sqrMagnitude < 4f;
                 }
-                // A chain ends when its enemy dies or disappears, when the enemy arrives, or after
-                // 8 s.
+                // An enemy chain ends when its enemy dies, disappears or arrives; a wall chain has no
+                // enemy. Any chain ends after 8 s.
                 if (dead || stuck || c.age > 8f)
                 {
                     ReleaseChain(i);
