@@ -1012,8 +1012,8 @@ namespace PochitaTrueForm
                 }
                 _savedWalk = _player.WalkSpeed;
                 _savedRun = _player.RunSpeed;
-                // Both speeds are multiplied by 1.4, for example 2 to 2.8. The saved values let
-                // RestoreSpeed undo it, and the flag stops repeated boosts compounding.
+                // Both speeds are multiplied by 1.4, for example 2 to 2.8. RestoreSpeed divides it
+                // out again, and the flag stops repeated boosts compounding.
                 _player.WalkSpeed = _savedWalk * 1.4f;
                 _player.RunSpeed = _savedRun * 1.4f;
                 _speedBoosted = true;
@@ -1039,8 +1039,10 @@ namespace PochitaTrueForm
                 {
                     return;
                 }
-                _player.WalkSpeed = _savedWalk;
-                _player.RunSpeed = _savedRun;
+                // The boost is divided out rather than the saved speeds written back, because the
+                // height change that follows a retraction scales the speeds too.
+                _player.WalkSpeed = _player.WalkSpeed / 1.4f;
+                _player.RunSpeed = _player.RunSpeed / 1.4f;
             }
             catch
             {
