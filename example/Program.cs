@@ -108,7 +108,8 @@ namespace PochitaTrueForm.Example
         // The words after the command, less the last `numbers` ones, make the name.
         private static string Name(string[] w, int numbers)
         {
-            return w.Length > 1 + numbers ? string.Join(" ", w.Skip(1).Take(w.Length - 1 - numbers)) : throw new ArgumentException("missing name");
+            return w.Length > 1 + numbers ? string.Join(" ", w.Skip(1).Take(w.Length - 1 - numbers))
+                : throw new ArgumentException(numbers > 0 ? "missing name or x y z" : "missing name");
         }
 
         private static Vector3 Vector(string[] w, int at)
@@ -157,6 +158,8 @@ namespace PochitaTrueForm.Example
                     return s;
                 case IEnumerable list:
                     return "[" + list.Cast<object>().Count() + "]";
+                case ValueType s when !s.GetType().IsPrimitive && !s.GetType().IsEnum:
+                    return "{" + string.Join(" ", s.GetType().GetFields().Select(f => f.Name + "=" + Text(f.GetValue(s)))) + "}";
                 default:
                     return Convert.ToString(v, CultureInfo.InvariantCulture);
             }

@@ -101,7 +101,6 @@ namespace MelonLoader
                 Identifier = identifier,
                 DisplayName = display_name ?? identifier,
                 Description = description,
-                DefaultValue = default_value,
                 Value = default_value
             };
             TomlValue stored = MelonPreferences.Stored(Identifier, identifier);
@@ -141,7 +140,6 @@ namespace MelonLoader
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
         public T Value { get; set; }
-        public T DefaultValue { get; internal set; }
         public override object BoxedValue => Value;
     }
 }

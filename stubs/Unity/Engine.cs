@@ -69,7 +69,6 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.unscaledDeltaTime = dt;
             Time.fixedDeltaTime = dt;
-            Time.time += dt;
             FixedUpdate?.Invoke();
             Physics.Step(dt);
             Update?.Invoke();
@@ -141,7 +140,6 @@ namespace UnityEngine
             FixedUpdate = null;
             Update = null;
             LateUpdate = null;
-            Time.time = 0f;
             Physics.Ignored.Clear();
         }
     }

@@ -43,8 +43,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => Pointer.GetHashCode();
 
-        public override string ToString() => name + " (" + GetType().Name + ")";
-
         public static void Destroy(Object o)
         {
             Destroy(o, 0f);
@@ -179,7 +177,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         public Scene scene => new Scene(sceneName);
@@ -451,7 +448,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float fixedDeltaTime { get; internal set; } = 0.02f;
         public static float unscaledDeltaTime { get; internal set; }
-        public static float time { get; internal set; }
     }
 }
 
