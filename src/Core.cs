@@ -1836,7 +1836,8 @@ namespace PochitaTrueForm
 
         private void EnsurePlayerRbs()
         {
-            // Filled once and kept. It is refilled only when empty.
+            // Filled once per level and kept. CleanupAll empties it on a level change, so the
+            // next level's bodies are found again.
             if (_playerRbs.Count > 0)
             {
                 return;
@@ -3242,6 +3243,7 @@ namespace PochitaTrueForm
             _searchTimer = 0f;
             _bindTimer = 0f;
             _rigColliders.Clear();
+            _playerRbs.Clear();
         }
 
         private static void DestroyComponentByName(GameObject obj, string componentName)

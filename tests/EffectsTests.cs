@@ -130,9 +130,10 @@ namespace PochitaTrueForm.Tests
         public void ALevelChangeWhileTransformedUndoesItAllAndTheNewRigStaysAtX1()
         {
             using var h = Host.Transformed();
-            Level.AddEnemy("Zombie", new Vector3(0f, 0f, 8f));
+            Level.AddWall(new Vector3(0f, 1.5f, 8f));
             Level.Press(false, "joystick", true);
             Host.Frames(2);
+            Level.Press(false, "joystick", false);
             Engine.LoadScene("Level2");
             Host.Frames(2);
             Assert.Equal(1f, Host.Go(Level.RigName).transform.localScale.y);
@@ -143,6 +144,15 @@ namespace PochitaTrueForm.Tests
             Host.Tap(false, "secondary");
             Host.Frames(70);
             Assert.Equal(1.2f, Host.Go(Level.RigName).transform.localScale.y, 3);
+            Assert.DoesNotContain("Wrist bars: 6", h.Log);
+            // A wall chain pulls the new level's bodies.
+            Level.AddWall(new Vector3(0f, 1.5f, 8f));
+            Level.Press(false, "joystick", true);
+            Host.Frames(1);
+            Transform pelvis = Host.Go("PlayerPelvis").transform;
+            Vector3 before = pelvis.position;
+            Host.Frames(1);
+            Assert.Equal(0.14f, Vector3.Distance(before, pelvis.position), 3);
         }
 
         [Fact]
