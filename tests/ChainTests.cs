@@ -1,3 +1,4 @@
+using System.Linq;
 using Il2Cpp;
 using Il2CppActiveRagdoll;
 using UnityEngine;
@@ -12,6 +13,8 @@ namespace PochitaTrueForm.Tests
         {
             using var h = Host.Transformed();
             StickHealth e = Level.AddEnemy("Zombie", new Vector3(0f, 0f, 8f));
+            // Nearer but 18 degrees off: 6.3 m + 18 x 1.5 scores worse than 8 m dead ahead.
+            Level.AddEnemy("Aside", new Vector3(2f, 0f, 6f));
             Level.Press(false, "joystick", true);
             Host.Frames(2);
             Assert.Contains("chain fired right enemy=Zombie", h.Log);
@@ -35,32 +38,38 @@ namespace PochitaTrueForm.Tests
         }
 
         [Fact]
-        public void ChainSkipsEnemiesOutsideTheConeOrRangeHooksTheNearestWallOrMisses()
+        public void ChainMissesEnemiesOutsideTheConeOrRangeAndHooksTheNearestWall()
         {
             using var h = Host.Transformed();
             Level.AddEnemy("Aside", new Vector3(6f, 0f, 6f));
             Level.AddEnemy("Beyond", new Vector3(0f, 0f, 60f));
-            BoxCollider far = Level.AddWall(new Vector3(0f, 1.5f, 9f));
-            BoxCollider near = Level.AddWall(new Vector3(0f, 1.5f, 5f));
+            Level.Press(false, "joystick", true);
+            Host.Frames(1);
+            Assert.Contains("chain miss right", h.Log);
+            Level.Press(false, "joystick", false);
+            Level.AddWall(new Vector3(0f, 1.5f, 9f));
+            Level.AddWall(new Vector3(0f, 1.5f, 5f));
+            Host.Frames(1);
             Level.Press(false, "joystick", true);
             Host.Frames(1);
             Assert.Contains("chain fired right wall", h.Log);
             Transform pelvis = Host.Go("PlayerHexaPelvis").transform;
             Vector3 before = pelvis.position;
+            Vector3 hook = Host.Get<LineRenderer>("PochitaChain").GetPosition(1);
             Host.Frames(1);
             // The player's bodies are pulled at 7 m/s.
             Assert.Equal(0.14f, Vector3.Distance(before, pelvis.position), 3);
-            Host.Frames(40);
+            // Let go once the nearest body is within 1.4 m of the near wall's hook, 0.14 m a step.
+            string[] bodies = { "PlayerUpperChest", "PlayerPelvis", "PlayerHexaPelvis", "LocoBall", "Knee" };
+            float nearest = float.MaxValue;
+            for (int i = 0; i < 40 && Host.Go("PochitaChain") != null; i++)
+            {
+                nearest = bodies.Min(n => Vector3.Distance(Host.Go(n).transform.position, hook));
+                Host.Frames(1);
+            }
             Assert.Null(Host.Go("PochitaChain"));
-            // Let go within 1.4 m of the near wall's hook, not the far one's.
-            Assert.InRange(pelvis.position.z, 3f, 5f);
-            Level.Press(false, "joystick", false);
-            Object.Destroy(near.gameObject);
-            Object.Destroy(far.gameObject);
-            Host.Frames(1);
-            Level.Press(false, "joystick", true);
-            Host.Frames(1);
-            Assert.Contains("chain miss right", h.Log);
+            Assert.True(hook.z < 5f);
+            Assert.InRange(nearest, 1.26f, 1.4f);
         }
 
         [Fact]

@@ -24,8 +24,11 @@ namespace PochitaTrueForm.Tests
             hm.playerStats.health = 65f;
             Host.Frames(100);
             Assert.Equal(65f, hm.health, 3);
-            // Without stats and with no start health, the maximum is 100.
+            // Without stats the maximum is the start health, and with none it is 100.
             hm.playerStats = null;
+            hm.startHealth = 80f;
+            Host.Frames(100);
+            Assert.Equal(80f, hm.health, 3);
             hm.startHealth = 0f;
             Host.Frames(300);
             Assert.Equal(100f, hm.health, 3);

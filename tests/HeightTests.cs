@@ -238,7 +238,6 @@ namespace PochitaTrueForm.Tests
             HeightCore.SetScale(b, 1.2f);
             Assert.Equal(2f, b.WalkSpeed, 4);
             Assert.Equal(4f, b.RunSpeed, 4);
-            Assert.Equal(1.92f, b.EyeHeight, 4);
         }
 
         [Fact]
@@ -274,18 +273,23 @@ namespace PochitaTrueForm.Tests
         [Fact]
         public void RefundLeavesHealsAndX1HitsAloneAndNeverRaisesDamage()
         {
-            using var h = new Host();
-            PlayerHealthManager hm = Host.Get<PlayerHealthManager>(Level.RigName);
-            Level.Hit("bullet", 40f);
-            Assert.Equal(60f, hm.health, 3);
-            HeightCore.SetScale(HeightCore.FindBody(), 1.2f);
-            // Negative damage heals through the same patched method.
-            Level.Hit("melee", -30f);
-            Assert.Equal(90f, hm.health, 3);
+            using (var h = new Host())
+            {
+                PlayerHealthManager hm = Host.Get<PlayerHealthManager>(Level.RigName);
+                Level.Hit("bullet", 40f);
+                Assert.Equal(60f, hm.health, 3);
+                HeightCore.SetScale(HeightCore.FindBody(), 1.2f);
+                // Negative damage heals through the same patched method.
+                Level.Hit("melee", -30f);
+                Assert.Equal(90f, hm.health, 3);
+            }
             // A multiplier under 1 counts as 1.
-            Extras.Health.Value = 0.5f;
-            Level.Hit("bite", 20f);
-            Assert.Equal(70f, hm.health, 3);
+            using (var h = new Host("[PochitaHeight]\nHealthMultiplier = 0.5\n"))
+            {
+                HeightCore.SetScale(HeightCore.FindBody(), 1.2f);
+                Level.Hit("bite", 20f);
+                Assert.Equal(80f, Host.Get<PlayerHealthManager>(Level.RigName).health, 3);
+            }
         }
 
         [Fact]

@@ -92,16 +92,16 @@ namespace PochitaTrueForm.Tests
 
         /// <summary>
         /// The right hand takes the chest starter with the trigger and pulls it 0.3 m out, then
-        /// waits for the saws and lets go.
+        /// waits (for the saws, by default) and lets go.
         /// </summary>
-        public static void PullStarter()
+        public static void PullStarter(int wait = 25)
         {
             Vector3 handle = Go("DenjiStarterHandle").transform.position;
             Go("Physics RightHand").transform.position = handle + new Vector3(0.05f, 0f, 0.05f);
             Level.Press(false, "trigger", true);
             Frames(2);
             Go("Physics RightHand").transform.position = handle + new Vector3(0.05f, -0.1f, 0.3f);
-            Frames(25);
+            Frames(wait);
             Level.Press(false, "trigger", false);
             Frames(1);
         }

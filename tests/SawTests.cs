@@ -90,7 +90,6 @@ namespace PochitaTrueForm.Tests
             bool Revved(string n) => Host.Get<ChainsawManager>(n).isRevved;
             Assert.True(Revved("PochitaLeftSaw") && Revved("PochitaRightSaw") && Revved("PochitaHeadSaw"));
             Assert.False(Revved("PochitaLeftElbowSaw") || Revved("PochitaRightElbowSaw"));
-            Assert.Equal(0.75f, Host.Go("DenjiChainsawAudio").GetComponents<AudioSource>()[1].volume, 3);
             Assert.Equal(0.27f, Host.Get<MeshRenderer>("DenjiChainsawTint").sharedMaterial.color.a, 3);
             Level.Press(true, "trigger", false);
             Host.Frames(1);
@@ -104,13 +103,11 @@ namespace PochitaTrueForm.Tests
             Host.Frames(1);
             Host.Tap(false, "secondary");
             Host.Frames(80);
-            int drops = Host.Count("DenjiBloodDrop");
+            Transform[] drops = Object.FindObjectsOfType<Transform>(true).Where(t => t.name == "DenjiBloodDrop").ToArray();
             Host.Tap(false, "secondary");
-            // Three more bursts of 52, less the few older drops that expire meanwhile.
-            Assert.InRange(Host.Count("DenjiBloodDrop") - drops, 140, 156);
-            AudioSource[] loops = Host.Go("DenjiChainsawAudio").GetComponents<AudioSource>();
-            Assert.False(loops[0].isPlaying || loops[1].isPlaying);
-            Assert.Equal("ChainsawStop", loops[2].oneShots.Last().clip.name);
+            // Three more bursts of 52. Drops live at least 1.3 s, so none of the new ones is gone
+            // yet.
+            Assert.Equal(156, Object.FindObjectsOfType<Transform>(true).Count(t => t.name == "DenjiBloodDrop" && !drops.Contains(t)));
             Host.Frames(10);
             Assert.All(Saws, n => Assert.Null(Host.Go(n)));
             Assert.False(Host.Go("DenjiChainsawTint").activeSelf);

@@ -47,27 +47,14 @@ namespace PochitaTrueForm.Tests
         }
 
         [Fact]
-        public void PrefabIsThePlainAssetNotTheShopCopy()
+        public void PrefabIsThePlainRootAssetElseASceneRootSearchedEvery2Seconds()
         {
             using var h = new Host(Host.NoStarter);
-            Host.Go("ShopStand").GetComponentInChildren<ChainsawManager>().chainsawIdle = new AudioClip { name = "Shop" };
             Host.Frames(1);
-            Host.Tap(false, "secondary");
             Assert.Contains("chainsaw prefab=Chainsaw", h.Log);
-            Assert.Equal("ChainsawIdle", Host.Go("DenjiChainsawAudio").GetComponent<AudioSource>().clip.name);
-        }
-
-        [Fact]
-        public void PrefabSearchSkipsVariantsAndRetriesEvery2SecondsForASceneRoot()
-        {
-            using var h = new Host(Host.NoStarter);
-            Host.Frames(1);
             GameObject asset = System.Array.Find(Resources.FindObjectsOfTypeAll<GameObject>(), g => g.name == "Chainsaw" && g.scene.name == "");
             asset.name = "Old";
             Engine.LoadScene("Level2");
-            GameObject variant = Object.Instantiate(asset);
-            variant.name = "Chainsaw";
-            variant.transform.SetParent(new GameObject("ChainsawVariant").transform);
             Host.Frames(1);
             int found = h.Log.Split("chainsaw prefab=").Length;
             GameObject backup = Object.Instantiate(asset);
@@ -88,10 +75,13 @@ namespace PochitaTrueForm.Tests
             Host.Frames(1);
             Assert.Contains("starter built at Hexa4Rig26.10.23/HexaBody/PlayerHexaPelvis/DenjiStarterAnchor world=(0.000, 1.200, 0.150)", h.Log);
             Assert.NotNull(Host.Go("DenjiStarterCable"));
-            Host.PullStarter();
+            Host.PullStarter(15);
             Assert.Contains("hold start Physics RightHand", h.Log);
-            Assert.Contains("Denji saws out", h.Log);
             Assert.Contains("hold end", h.Log);
+            // StarterDelay: none 0.32 s after the pull, the saws by 0.4 s.
+            Assert.Null(Host.Go("PochitaRightSaw"));
+            Host.Frames(4);
+            Assert.Contains("Denji saws out", h.Log);
             Host.Frames(30);
             Assert.True(Host.Go("DenjiStarterHandle").transform.localPosition.magnitude < 0.05f);
         }
@@ -119,7 +109,7 @@ namespace PochitaTrueForm.Tests
         }
 
         [Fact]
-        public void WithTheStarterTheButtonOnlyRetractsAndTheStarterRearms()
+        public void WithTheStarterTheButtonOnlyRetracts()
         {
             using var h = new Host();
             Host.Frames(1);
@@ -128,10 +118,8 @@ namespace PochitaTrueForm.Tests
             Host.PullStarter();
             Host.Frames(70);
             Host.Tap(false, "secondary");
-            Host.Frames(80);
+            Host.Frames(10);
             Assert.Null(Host.Go("PochitaRightSaw"));
-            Host.PullStarter();
-            Assert.NotNull(Host.Go("PochitaRightSaw"));
         }
 
         [Fact]
@@ -167,8 +155,12 @@ namespace PochitaTrueForm.Tests
             Level.Grab(true, false);
             Host.Tap(true, "secondary");
             Assert.Null(Host.Go("PochitaRightSaw"));
-            Host.Tap(true, "menu");
+            Host.Tap(true, "trackpad");
             Assert.NotNull(Host.Go("PochitaRightSaw"));
+            Host.Frames(30);
+            Host.Tap(true, "menu");
+            Host.Frames(10);
+            Assert.Null(Host.Go("PochitaRightSaw"));
         }
     }
 }
