@@ -2017,8 +2017,8 @@ namespace PochitaTrueForm
                     // arrived and is let go.
                     stuck = (c.enemy.upperChest.transform.position - pull).sqrMagnitude < 4f;
                 }
-                // An enemy chain ends when its enemy dies, disappears or arrives; a wall chain has no
-                // enemy. Any chain ends after 8 s.
+                // An enemy chain ends when its enemy dies, disappears or arrives; a wall chain has
+                // no enemy. Any chain ends after 8 s.
                 if (dead || stuck || c.age > 8f)
                 {
                     ReleaseChain(i);

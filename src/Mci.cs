@@ -42,8 +42,8 @@ namespace PochitaTrueForm
 
         private static bool Send(string command)
         {
-            // A missing winmm.dll or entry point (DllNotFoundException, EntryPointNotFoundException)
-            // lands in the catch like any other failure.
+            // A missing winmm.dll or entry point (DllNotFoundException,
+            // EntryPointNotFoundException) lands in the catch like any other failure.
             try
             {
                 int code = mciSendString(command, null, 0, IntPtr.Zero);

@@ -220,11 +220,8 @@ namespace Il2CppHurricaneVR.Framework.Shared
 {
     public enum HVRControllerType
     {
-        None,
         Oculus,
-        WMR,
-        Vive,
-        Knuckles
+        Vive
     }
 
     public struct HVRButtonState

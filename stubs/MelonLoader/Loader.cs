@@ -13,7 +13,7 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly)]
     public sealed class MelonInfoAttribute : Attribute
     {
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
+        public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
             Name = name;
@@ -28,19 +28,11 @@ namespace MelonLoader
     }
 
     /// <summary>
-    /// The game a melon is made for; with no developer and name it is universal.
+    /// The game a melon is made for; named with no game, as here, it is universal.
     /// </summary>
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer = null, string name = null)
-        {
-            Developer = developer;
-            Name = name;
-        }
-
-        public string Developer { get; }
-        public string Name { get; }
     }
 
     public static class MelonLogger
@@ -73,7 +65,6 @@ namespace MelonLoader
 
     public abstract class MelonMod
     {
-        public MelonInfoAttribute Info { get; internal set; }
         public MelonLogger.Instance LoggerInstance { get; internal set; }
 
         public virtual void OnInitializeMelon()
@@ -184,7 +175,6 @@ namespace MelonLoader
             MelonPreferences.Load();
             MelonCoroutines.Clear();
             var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
-            mod.Info = info;
             mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             if (Patched.Add(assembly))
             {

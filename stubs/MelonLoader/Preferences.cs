@@ -28,7 +28,7 @@ namespace MelonLoader
             MelonPreferences_Category cat = Categories.Find(c => c.Identifier == identifier);
             if (cat == null)
             {
-                cat = new MelonPreferences_Category(identifier, display_name ?? identifier);
+                cat = new MelonPreferences_Category(identifier);
                 Categories.Add(cat);
             }
             return cat;
@@ -76,14 +76,12 @@ namespace MelonLoader
     {
         internal readonly List<MelonPreferences_Entry> Entries = new List<MelonPreferences_Entry>();
 
-        internal MelonPreferences_Category(string identifier, string displayName)
+        internal MelonPreferences_Category(string identifier)
         {
             Identifier = identifier;
-            DisplayName = displayName;
         }
 
         public string Identifier { get; }
-        public string DisplayName { get; }
 
         /// <summary>
         /// Creates the entry, or returns the one already made; a value saved in the file wins

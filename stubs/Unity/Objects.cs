@@ -151,10 +151,7 @@ namespace UnityEngine
     public enum PrimitiveType
     {
         Sphere,
-        Capsule,
-        Cylinder,
         Cube,
-        Plane,
         Quad
     }
 
@@ -164,10 +161,6 @@ namespace UnityEngine
         internal string sceneName;
         private bool _active = true;
         public string tag = "Untagged";
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name)
         {

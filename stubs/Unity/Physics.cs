@@ -8,32 +8,22 @@ namespace UnityEngine
 {
     public enum ForceMode
     {
-        Force = 0,
-        Impulse = 1,
-        VelocityChange = 2,
-        Acceleration = 5
+        VelocityChange = 2
     }
 
     public enum RigidbodyInterpolation
     {
-        None,
-        Interpolate,
-        Extrapolate
+        Interpolate = 1
     }
 
     public enum CollisionDetectionMode
     {
-        Discrete,
-        Continuous,
-        ContinuousDynamic,
-        ContinuousSpeculative
+        ContinuousSpeculative = 3
     }
 
     public enum QueryTriggerInteraction
     {
-        UseGlobal,
-        Ignore,
-        Collide
+        Collide = 2
     }
 
     public enum ConfigurableJointMotion
@@ -82,23 +72,20 @@ namespace UnityEngine
             moveRotation = r;
         }
 
+        // The mod only adds velocity changes.
         public void AddForce(Vector3 force, ForceMode mode)
         {
             if (isKinematic)
             {
                 return;
             }
-            float dt = Time.fixedDeltaTime;
-            linearVelocity += mode == ForceMode.VelocityChange ? force
-                : mode == ForceMode.Acceleration ? force * dt
-                : mode == ForceMode.Impulse ? force / mass : force * (dt / mass);
+            linearVelocity += force;
         }
     }
 
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
 
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
@@ -159,7 +146,6 @@ namespace UnityEngine
     public struct SoftJointLimit
     {
         public float limit;
-        public float bounciness;
         public float contactDistance;
     }
 
@@ -249,7 +235,7 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
             {
-                if (!c.enabled || (c.isTrigger && query == QueryTriggerInteraction.Ignore))
+                if (!c.enabled)
                 {
                     continue;
                 }

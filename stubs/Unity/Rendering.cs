@@ -7,22 +7,17 @@ namespace UnityEngine
     public enum StereoTargetEyeMask
     {
         None,
-        Left,
-        Right,
         Both
     }
 
     public enum AudioRolloffMode
     {
-        Logarithmic,
-        Linear,
-        Custom
+        Linear = 1
     }
 
     public enum ParticleSystemStopBehavior
     {
-        StopEmittingAndClear,
-        StopEmitting
+        StopEmittingAndClear
     }
 
     public class Shader : Object
@@ -215,9 +210,7 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off,
-        On,
-        TwoSided,
-        ShadowsOnly
+        On
     }
 }
 

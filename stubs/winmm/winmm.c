@@ -2,7 +2,8 @@
  * It plays nothing, but keeps a table of open aliases and does the real checks (missing file,
  * duplicate or unknown alias, missing parameter, unknown command or keyword), and writes each
  * accepted command to standard error.
- * Build: gcc -shared -fPIC -O2 -o libwinmm.dll.so winmm.c  (.NET probes that name for "winmm.dll").
+ * Build: gcc -shared -fPIC -O2 -o libwinmm.dll.so winmm.c
+ * (.NET probes that name for "winmm.dll").
  * Strings are UTF-16 (2-byte units, NUL-terminated), as .NET's Unicode marshalling passes them. */
 #include <ctype.h>
 #include <stdint.h>
@@ -29,7 +30,6 @@ typedef struct
     char *alias;
     char *file;
     int volume;
-    int playing;
 } Device;
 
 static Device devices[MAX_ALIASES];
@@ -146,8 +146,7 @@ static int run(char **t, int n, Device **shown)
             if ((is(t[i], "type") || is(t[i], "alias")) && i + 1 >= n) return MCIERR_MISSING_PARAMETER;
             if (is(t[i], "type")) i++;
             else if (is(t[i], "alias")) alias = t[++i];
-            else if (!is(t[i], "wait") && !is(t[i], "notify") && !is(t[i], "shareable"))
-                return MCIERR_UNRECOGNIZED_KEYWORD;
+            else return MCIERR_UNRECOGNIZED_KEYWORD;
         }
         if (!alias) return MCIERR_MISSING_PARAMETER;
         FILE *f = fopen(t[1], "rb");
@@ -169,28 +168,21 @@ static int run(char **t, int n, Device **shown)
         }
         return MCIERR_OUT_OF_MEMORY;
     }
-    if (!is(verb, "setaudio") && !is(verb, "play") && !is(verb, "stop") && !is(verb, "close"))
+    if (!is(verb, "setaudio") && !is(verb, "play") && !is(verb, "close"))
         return MCIERR_UNRECOGNIZED_COMMAND;
     if (n < 2) return MCIERR_MISSING_PARAMETER;
-    if (is(verb, "close") && is(t[1], "all"))
-    {
-        for (int i = 0; i < MAX_ALIASES; i++)
-            if (devices[i].alias) release(&devices[i]);
-        return 0;
-    }
     Device *d = find(t[1]);
     if (!d) return MCIERR_INVALID_DEVICE_NAME;
     int volume = -1, position, err;
     for (int i = 2; i < n; i++)
     {
-        if (is(t[i], "wait") || is(t[i], "notify")) continue;
         if (is(verb, "setaudio") && is(t[i], "volume"))
         {
             if (i + 2 >= n || !is(t[i + 1], "to")) return MCIERR_MISSING_PARAMETER;
             if ((err = integer(t[i + 2], 1000, &volume))) return err;
             i += 2;
         }
-        else if (is(verb, "play") && (is(t[i], "from") || is(t[i], "to")))
+        else if (is(verb, "play") && is(t[i], "from"))
         {
             if (i + 1 >= n) return MCIERR_MISSING_PARAMETER;
             if ((err = integer(t[++i], 0x7FFFFFFF, &position))) return err;
@@ -202,12 +194,7 @@ static int run(char **t, int n, Device **shown)
         if (volume < 0) return MCIERR_MISSING_PARAMETER;
         d->volume = volume;
     }
-    else if (is(verb, "play"))
-    {
-        d->playing = 1;
-        *shown = d;
-    }
-    else if (is(verb, "stop")) d->playing = 0;
+    else if (is(verb, "play")) *shown = d;
     else release(d);
     return 0;
 }
