@@ -75,6 +75,7 @@ namespace PochitaTrueForm
         private bool _speedBoosted;
         private const float HeightFactor = 1.2f;
         private bool _transition;
+        private object _transitionRoutine;
         private bool _scaled;
         private GameObject _fadeGo;
         private Material _fadeMat;
@@ -904,7 +905,7 @@ namespace PochitaTrueForm
                 return;
             }
             _transition = true;
-            MelonCoroutines.Start(HeightTransition(up));
+            _transitionRoutine = MelonCoroutines.Start(HeightTransition(up));
         }
 
         private System.Collections.IEnumerator HeightTransition(bool up)
@@ -3137,6 +3138,14 @@ namespace PochitaTrueForm
         {
             ReleaseChains();
             StopMusic();
+            // A running height transition is stopped, so it cannot scale the next level's rig or
+            // drop that level's own transition.
+            if (_transitionRoutine != null)
+            {
+                MelonCoroutines.Stop(_transitionRoutine);
+                _transitionRoutine = null;
+            }
+            _transition = false;
             // Any scaled height is put back to 1. After a level change the scaled body is already
             // gone and the new rig is at 1, so only the factor is reset.
             if (Mathf.Abs(HeightCore.Current - 1f) > 0.01f)

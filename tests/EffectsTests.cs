@@ -159,6 +159,29 @@ namespace PochitaTrueForm.Tests
         }
 
         [Fact]
+        public void ALevelChangeStopsTheHeightTransitionSoTheNewRigKeepsItsOwn()
+        {
+            // 2 frames after the saws come out the old rig is not grown yet.
+            using (var h = new Host(Host.NoStarter))
+            {
+                Host.Frames(1);
+                Host.Tap(false, "secondary");
+                Assert.Contains("Denji saws out", h.Log);
+                Engine.LoadScene("Level2");
+                Host.Frames(75);
+                Assert.Equal(1f, Host.Go(Level.RigName).transform.localScale.y);
+            }
+            // 0.4 s after they come out the old rig is grown; the new level transforms at once.
+            using (var h = Host.Transformed(20))
+            {
+                Engine.LoadScene("Level2");
+                Host.Tap(false, "secondary");
+                Host.Frames(70);
+                Assert.Equal(1.2f, Host.Go(Level.RigName).transform.localScale.y, 3);
+            }
+        }
+
+        [Fact]
         public void QuittingWhileTransformedPutsTheRigAndSpeedBack()
         {
             using var h = Host.Transformed();

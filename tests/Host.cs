@@ -51,14 +51,15 @@ namespace PochitaTrueForm.Tests
         public string Log => _log.ToString();
 
         /// <summary>
-        /// A level with the player transformed by the button and grown to x1.2.
+        /// A level with the player transformed by the button and grown to x1.2 (by default, once
+        /// the height transition is over).
         /// </summary>
-        public static Host Transformed()
+        public static Host Transformed(int wait = 70)
         {
             var h = new Host(NoStarter);
             Frames(1);
             Tap(false, "secondary");
-            Frames(70);
+            Frames(wait);
             return h;
         }
 

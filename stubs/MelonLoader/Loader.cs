@@ -107,6 +107,14 @@ namespace MelonLoader
             return routine;
         }
 
+        /// <summary>
+        /// Removes the routine that Start returned; it takes no more steps.
+        /// </summary>
+        public static void Stop(object coroutineToken)
+        {
+            Running.RemoveAll(e => e.routine == coroutineToken);
+        }
+
         internal static void Step()
         {
             for (int i = Running.Count - 1; i >= 0; i--)
