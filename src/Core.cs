@@ -3223,6 +3223,7 @@ namespace PochitaTrueForm
             _starterCable = null;
             _starterTried = false;
             _pulled = false;
+            _pullTimer = 0f;
             _audioGo = null;
             _idleAudio = null;
             _revAudio = null;

@@ -87,6 +87,17 @@ namespace PochitaTrueForm.Tests
         }
 
         [Fact]
+        public void APullStillWaitingAtALevelChangeBringsNoSawsInTheNextLevel()
+        {
+            using var h = new Host();
+            Host.Frames(1);
+            Host.PullStarter(10);
+            Engine.LoadScene("Level2");
+            Host.Frames(30);
+            Assert.DoesNotContain("Denji saws out", h.Log);
+        }
+
+        [Fact]
         public void StarterRefusesAGrabbingOrFarHandAndDropsOnGrip()
         {
             using var h = new Host();
