@@ -674,7 +674,6 @@ namespace PochitaTrueForm
             {
                 Mci.Play("pochita_armor");
             }
-            PlayRoar();
             PlayMusic();
             RoarKnockdown();
             _voiceDelay = 0.25f;
