@@ -1606,6 +1606,7 @@ namespace PochitaTrueForm
                 // SphereCastAll returns hits in no set order, so they are sorted to hook the
                 // nearest surface.
                 list.Sort((a, b) => a.distance.CompareTo(b.distance));
+                Saw[] saws = { _leftSaw, _rightSaw, _headSaw, _leftElbowSaw, _rightElbowSaw };
                 for (int r = 0; r < list.Count; r++)
                 {
                     Collider col = list[r].collider;
@@ -1613,8 +1614,10 @@ namespace PochitaTrueForm
                     {
                         continue;
                     }
-                    // Hits on the player's own rig are skipped by comparing hierarchy roots.
+                    // Hits on the player's own rig and on the saws, which have no parent, are
+                    // skipped by comparing hierarchy roots.
                     if (_rig != null && col.transform.root == _rig) { continue; }
+                    if (Array.Exists(saws, s => s != null && s.go != null && col.transform.root == s.go.transform)) { continue; }
                     MakeWallChain(org, list[r].point);
                     if (_chains.Count > 0) { _chains[_chains.Count - 1].rightSide = rightSide; }
                     LoggerInstance.Msg("chain fired " + (rightSide ? "right" : "left") + " wall");

@@ -43,6 +43,9 @@ namespace PochitaTrueForm.Tests
             using var h = Host.Transformed();
             Level.AddEnemy("Aside", new Vector3(6f, 0f, 6f));
             Level.AddEnemy("Beyond", new Vector3(0f, 0f, 60f));
+            // The hand turned back points the saw's bar along the cast; the saw is no wall.
+            Host.Go("Physics RightHand").transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            Host.Frames(1);
             Level.Press(false, "joystick", true);
             Host.Frames(1);
             Assert.Contains("chain miss right", h.Log);
