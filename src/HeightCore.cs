@@ -135,9 +135,10 @@ namespace PochitaTrueForm
                 string n = j.gameObject.name;
                 if (!(n.Contains("Shoulder") || n.Contains("Elbow") || n.Contains("Collarbone"))) continue;
 
+                // The live anchors are read, since they are the ones the physics engine holds
+                // together.
                 Vector3 anchor = j.anchor;
                 Vector3 connA = j.connectedAnchor;
-                if (OrigAnchors.TryGetValue(j.Pointer, out var orig)) { anchor = orig.anchor; connA = orig.connectedAnchor; }
 
                 Vector3 aWorld = j.transform.TransformPoint(anchor);
                 Vector3 bWorld = j.connectedBody != null
@@ -333,8 +334,8 @@ namespace PochitaTrueForm
         /// Each collider's transform gets its local scale divided by r, so it
         /// keeps its world scale; its child attachment points get r× their
         /// local offset and scale, the collider geometry (radius, height,
-        /// size, centre) gets r×, and every joint anchored on that transform
-        /// or connected to its rigidbody gets r× anchors.
+        /// size, centre) gets r×, and every owned joint anchored on that
+        /// transform or connected to its rigidbody gets r× anchors.
         /// </summary>
         private void BakeHexaColliders(Transform rig, HexaBodyPlayer4 body, float r)
         {
@@ -345,6 +346,7 @@ namespace PochitaTrueForm
             };
             var done = new HashSet<IntPtr>();
             var joints = rig.GetComponentsInChildren<Joint>(true);
+            var owned = HexaOwnedJoints(body);
             var log = "";
             foreach (var c in set)
             {
@@ -385,11 +387,12 @@ namespace PochitaTrueForm
                     if (bc != null) { bc.size *= r; bc.center *= r; continue; }
                 }
 
-                // 4. Any joint riding this collider — owned or not.
+                // 4. Any owned joint riding this collider. Every other joint gets its anchors
+                // multiplied once in Rescale's step 4, which records its originals first.
                 var rb = t.GetComponent<Rigidbody>();
                 foreach (var j in joints)
                 {
-                    if (j == null) continue;
+                    if (j == null || !owned.Contains(j.Pointer)) continue;
                     // An anchor is in the local space of its own transform, which now keeps its
                     // world scale, so it is multiplied to keep its world position in step with the
                     // rig.
@@ -596,10 +599,9 @@ namespace PochitaTrueForm
             {
                 // Inactive joints are skipped so hidden arms do not count as stretched.
                 if (j == null || !j.gameObject.activeInHierarchy) continue;
+                // The live anchors are read, as in the stretch diagnostic, so a joint the physics
+                // engine holds together reads no stretch.
                 Vector3 aa = j.anchor, cc = j.connectedAnchor;
-                // Recorded original anchors are used when present, so this reading matches the
-                // stretch diagnostic.
-                if (OrigAnchors.TryGetValue(j.Pointer, out var orig)) { aa = orig.anchor; cc = orig.connectedAnchor; }
                 Vector3 a = j.transform.TransformPoint(aa);
                 // With no connected body, the connected anchor is already a world point.
                 Vector3 b = j.connectedBody != null ? j.connectedBody.transform.TransformPoint(cc) : cc;

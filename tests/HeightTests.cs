@@ -22,6 +22,17 @@ namespace PochitaTrueForm.Tests
             Assert.Equal(expected.z, actual.z, 4);
         }
 
+        // The physics engine pulls each locked arm joint together on its live anchors; the
+        // stand-in has no joint solver, so a scaled arm is settled here, from the chest out.
+        private static void Settle()
+        {
+            foreach (string n in new[] { "CollarboneL", "LShoulderPoint", "LElbowPoint", "CollarboneR", "RShoulderPoint", "RElbowPoint" })
+            {
+                ConfigurableJoint j = Host.Get<ConfigurableJoint>(n);
+                j.transform.position += j.connectedBody.transform.TransformPoint(j.connectedAnchor) - j.transform.TransformPoint(j.anchor);
+            }
+        }
+
         // ---- one test per job -------------------------------------------------
 
         [Fact]
@@ -128,6 +139,7 @@ namespace PochitaTrueForm.Tests
             HeightCore.SetScale(HeightCore.FindBody(), 1.2f);
             Transform elbow = Host.Go("LElbowPoint").transform;
             Vector3 rest = elbow.localPosition;
+            Settle();
             // 0.2 m is well over the threshold of 0.04 x 1.2 = 0.048 m.
             elbow.position += new Vector3(0f, 0f, 0.2f);
             Host.Frames(70);
@@ -158,11 +170,13 @@ namespace PochitaTrueForm.Tests
         {
             using var h = new Host();
             HeightCore.SetScale(HeightCore.FindBody(), 1.2f);
+            Settle();
             Host.Frames(145);
             Assert.DoesNotContain("[diag", h.Log);
             Host.Frames(10);
-            Assert.Contains("[diag x1.2] cam=1.92 hexaCamH=1.60 eye=1.92 | L: hand-ctrl=0.00 hand-shoulder=0.52 ctrl-shoulder=0.52", h.Log);
-            // The scaled rig at rest shows no stretch, since it is measured on the original anchors.
+            Assert.Contains("[diag x1.2] cam=1.92 hexaCamH=1.60 eye=1.92 | L: hand-ctrl=0.00 hand-shoulder=0.53 ctrl-shoulder=0.53", h.Log);
+            // The settled rig shows no stretch on its live anchors, and the watchdog leaves it be.
+            Assert.DoesNotContain("Body reset", h.Log);
             Assert.Contains("[stretch x1.2] CollarboneL->PlayerUpperChest=0.000 LShoulderPoint->CollarboneL=0.000 LElbowPoint->LShoulderPoint=0.000", h.Log);
         }
 
@@ -217,7 +231,13 @@ namespace PochitaTrueForm.Tests
             HexaBodyPlayer4 b = HeightCore.FindBody();
             b.JointLegTorso.anchor = new Vector3(0f, 0.1f, 0f);
             b.LeftHand.Joint.anchor = new Vector3(0f, 0.1f, 0f);
+            ConfigurableJoint ragdoll = Host.Go("Knee").AddComponent<ConfigurableJoint>();
+            ragdoll.anchor = new Vector3(0f, 0.1f, 0f);
             HeightCore.SetScale(b, 1.2f);
+            // A ragdoll joint on the knee collider grows once, and a respawn rebuilds it the same.
+            Near(new Vector3(0f, 0.12f, 0f), ragdoll.anchor);
+            Level.Respawn();
+            Near(new Vector3(0f, 0.12f, 0f), ragdoll.anchor);
             // The hand joint sits on the hand and hangs from the chest, neither a controller collider.
             Near(new Vector3(0f, 0.1f, 0f), b.LeftHand.Joint.anchor);
             Near(new Vector3(-0.3f, -0.2f, 0.3f), b.LeftHand.Joint.connectedAnchor);
@@ -298,6 +318,7 @@ namespace PochitaTrueForm.Tests
             using var h = new Host();
             HexaBodyPlayer4 b = HeightCore.FindBody();
             HeightCore.SetScale(b, 1.2f);
+            Settle();
             Transform elbow = Host.Go("LElbowPoint").transform;
             Vector3 rest = elbow.localPosition;
             // 0.045 m is over 0.04 but under 0.04 x 1.2.
@@ -352,6 +373,7 @@ namespace PochitaTrueForm.Tests
             using var h = new Host();
             HexaBodyPlayer4 b = HeightCore.FindBody();
             HeightCore.SetScale(b, 1.2f);
+            Settle();
             Host.Go("CollarboneR").SetActive(false);
             Host.Frames(145);
             // Pulled just before the report, too briefly for the watchdog.
