@@ -763,21 +763,6 @@ namespace PochitaTrueForm
             }
         }
 
-        private void PlayRoar()
-        {
-            if (!_voiceReady)
-            {
-                return;
-            }
-            try
-            {
-                Mci.Play("pochita_scream");
-            }
-            catch
-            {
-            }
-        }
-
         private void RoarKnockdown()
         {
             Vector3 rp = _cam != null ? _cam.transform.position : (_rig != null ? _rig.position : Vector3.zero);
