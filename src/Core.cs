@@ -1595,7 +1595,9 @@ namespace PochitaTrueForm
                 for (int r = 0; r < list.Count; r++)
                 {
                     Collider col = list[r].collider;
-                    if (col == null)
+                    // A collider the sphere already overlaps at the start comes back at distance
+                    // 0 with a zero point, which is no place to hook, so it is skipped too.
+                    if (col == null || list[r].distance <= 0f)
                     {
                         continue;
                     }

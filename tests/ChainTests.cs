@@ -52,6 +52,8 @@ namespace PochitaTrueForm.Tests
             Level.Press(false, "joystick", false);
             Level.AddWall(new Vector3(0f, 1.5f, 9f));
             Level.AddWall(new Vector3(0f, 1.5f, 5f));
+            // The saw already stands in a crate, which the cast meets at no distance.
+            Level.AddWall(Host.Go("PochitaRightSaw").transform.position);
             Host.Frames(1);
             Level.Press(false, "joystick", true);
             Host.Frames(1);
@@ -71,7 +73,7 @@ namespace PochitaTrueForm.Tests
                 Host.Frames(1);
             }
             Assert.Null(Host.Go("PochitaChain"));
-            Assert.True(hook.z < 5f);
+            Assert.InRange(hook.z, 4.8f, 4.9f);
             Assert.InRange(nearest, 1.26f, 1.4f);
         }
 
