@@ -876,10 +876,20 @@ namespace PochitaTrueForm
 
         private void StartHeightTransition(bool up)
         {
-            // Only one transition runs at a time. A call made during one is dropped, not queued.
-            if (_transition || _player == null)
+            if (_player == null)
             {
                 return;
+            }
+            // Only one transition runs at a time. A call made during one stops it, so the height
+            // follows the last call, as a retraction during the growth must shrink the body.
+            if (_transition)
+            {
+                MelonCoroutines.Stop(_transitionRoutine);
+                _transition = false;
+                if (_fadeGo != null)
+                {
+                    _fadeGo.SetActive(false);
+                }
             }
             // Skips the coroutine when the body already has the requested height. Within 0.01 of
             // 1.2 counts as scaled up.
@@ -3127,8 +3137,7 @@ namespace PochitaTrueForm
         {
             ReleaseChains();
             StopMusic();
-            // A running height transition is stopped, so it cannot scale the next level's rig or
-            // drop that level's own transition.
+            // A running height transition is stopped, so it cannot scale the next level's rig.
             if (_transitionRoutine != null)
             {
                 MelonCoroutines.Stop(_transitionRoutine);

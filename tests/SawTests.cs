@@ -115,5 +115,29 @@ namespace PochitaTrueForm.Tests
             Assert.Equal(1f, Host.Go(Level.RigName).transform.localScale.y, 3);
             Assert.Equal(2f, Host.Get<HexaBodyPlayer4>("HexaBody").WalkSpeed, 3);
         }
+
+        [Fact]
+        public void ARetractionDuringTheHeightTransitionLeavesTheBodyAtX1()
+        {
+            // 2 frames after the saws come out the fade is still coming in and the rig not grown.
+            using (var h = new Host(Host.NoStarter))
+            {
+                Host.Frames(1);
+                Host.Tap(false, "secondary");
+                Host.Tap(false, "secondary");
+                Assert.False(Host.Go("PochitaFade").activeSelf);
+                Host.Frames(80);
+                Assert.Equal(1f, Host.Go(Level.RigName).transform.localScale.y, 3);
+            }
+            // 0.4 s after they come out the rig is grown and the screen still dark.
+            using (var h = Host.Transformed(20))
+            {
+                Host.Tap(false, "secondary");
+                Host.Frames(80);
+                Assert.Null(Host.Go("PochitaRightSaw"));
+                Assert.Equal(1f, Host.Go(Level.RigName).transform.localScale.y, 3);
+                Assert.Equal(2f, Host.Get<HexaBodyPlayer4>("HexaBody").WalkSpeed, 3);
+            }
+        }
     }
 }
