@@ -69,7 +69,7 @@ namespace PochitaTrueForm
         private Saw _leftElbowSaw;
         private Saw _rightElbowSaw;
         private Il2CppHexabodyVR.PlayerController.HexaBodyPlayer4 _player;
-        private Il2Cpp.PlayerHealthManager _health;
+        private PlayerHealthManager _health;
         private float _savedWalk;
         private float _savedRun;
         private bool _speedBoosted;
@@ -510,7 +510,6 @@ namespace PochitaTrueForm
                 // drops, 0.2 gives 10 and 3 gives 156.
                 int count = Mathf.RoundToInt(Mathf.Clamp(_bloodAmount.Value, 0.2f, 3f) * 52f);
                 Material mat = GetBloodMaterial();
-                Vector3 pivot = pos;
                 for (int i = 0; i < count; i++)
                 {
                     GameObject drop = GameObject.CreatePrimitive(PrimitiveType.Sphere);
@@ -523,7 +522,7 @@ namespace PochitaTrueForm
                     }
                     // Every third drop is small (1 to 2.2 cm), the rest 2.2 to 4.8 cm.
                     float sz = i % 3 == 0 ? UnityEngine.Random.Range(0.01f, 0.022f) : UnityEngine.Random.Range(0.022f, 0.048f);
-                    drop.transform.position = pivot + UnityEngine.Random.insideUnitSphere * 0.04f;
+                    drop.transform.position = pos + UnityEngine.Random.insideUnitSphere * 0.04f;
                     drop.transform.localScale = new Vector3(sz, sz * UnityEngine.Random.Range(0.85f, 1.2f), sz);
                     drop.transform.rotation = UnityEngine.Random.rotation;
                     Renderer r = drop.GetComponent<Renderer>();
@@ -659,14 +658,11 @@ namespace PochitaTrueForm
                     SpawnBloodBurst(hd.go.transform.position);
                 }
             }
+            // Start and stop sounds come from the left hand saw's manager.
+            if (l.mgr != null)
             {
-                // Start and stop sounds come from the left hand saw's manager.
-                var m = l.mgr;
-                if (m != null)
-                {
-                    _startClip = m.chainsawStartSound;
-                    _stopClip = m.chainsawStopSound;
-                }
+                _startClip = l.mgr.chainsawStartSound;
+                _stopClip = l.mgr.chainsawStopSound;
             }
             EnsureMovieSounds();
             _screamPlayed = false;
@@ -676,7 +672,6 @@ namespace PochitaTrueForm
             }
             PlayMusic();
             RoarKnockdown();
-            _voiceDelay = 0.25f;
             ChainsawManager mgr = l.mgr;
             AudioClip idle = mgr != null ? mgr.chainsawIdle : null;
             AudioClip rev = mgr != null ? mgr.chainsawRevved : null;
@@ -977,7 +972,7 @@ namespace PochitaTrueForm
                 float fov = c.fieldOfView > 1f ? c.fieldOfView : 60f;
                 // For a 60 degree FOV, halfH = 0.4 * tan 30 = 0.231, so the quad is 0.323 high and
                 // 0.323*aspect wide. At 0.2 m the view is 0.231 high, so the quad overfills it.
-                float halfH = DeployDistance * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad);
+                float halfH = 0.4f * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad);
                 _fadeGo.transform.localScale = new Vector3(halfH * c.aspect * 1.4f, halfH * 1.4f, 1f);
                 _fadeMat = new Material(sh);
                 _fadeMat.color = new Color(0f, 0f, 0f, 0f);
@@ -1716,9 +1711,8 @@ namespace PochitaTrueForm
                     var all = enemy.GetComponentsInChildren<Rigidbody>(true);
                     if (all != null && all.Length > 0) { parts.Add(all[0]); }
                 }
-                Rigidbody[] rbs = parts.ToArray();
                 c.enemy = enemy;
-                c.rbs = rbs;
+                c.rbs = parts.ToArray();
                 c.origin = origin;
                 c.age = 0f;
                 _chains.Add(c);
