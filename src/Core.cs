@@ -1088,12 +1088,12 @@ namespace PochitaTrueForm
             catch
             {
             }
-            ParticleSystem[] syses = go.GetComponentsInChildren<ParticleSystem>(true);
-            if (syses != null)
+            ParticleSystem[] particleSystems = go.GetComponentsInChildren<ParticleSystem>(true);
+            if (particleSystems != null)
             {
-                for (int q = 0; q < syses.Length; q++)
+                for (int q = 0; q < particleSystems.Length; q++)
                 {
-                    ParticleSystem ps = syses[q];
+                    ParticleSystem ps = particleSystems[q];
                     if (ps == null)
                     {
                         continue;
@@ -1306,14 +1306,14 @@ namespace PochitaTrueForm
                 Vector3 spanDir = target - c.origin;
                 float spanLen = spanDir.magnitude;
                 Vector3 spanFwd = spanLen > 0.001f ? spanDir / spanLen : Vector3.forward;
-                Vector3 normal0 = Vector3.Cross(spanFwd, Vector3.up);
+                Vector3 normal = Vector3.Cross(spanFwd, Vector3.up);
                 // When the span is close to vertical, the cross product with up is near zero, so
                 // right is used instead.
-                if (normal0.sqrMagnitude < 0.01f)
+                if (normal.sqrMagnitude < 0.01f)
                 {
-                    normal0 = Vector3.Cross(spanFwd, Vector3.right);
+                    normal = Vector3.Cross(spanFwd, Vector3.right);
                 }
-                normal0.Normalize();
+                normal.Normalize();
                 // The start follows the saw every frame, so the line stays attached to the moving
                 // hand.
                 c.origin = SawOrigin(false, c.rightSide, false);
@@ -1334,7 +1334,7 @@ namespace PochitaTrueForm
                     // Odd pieces are offset 2.6 cm sideways and turned 45 degrees about the span.
                     if (j % 2 == 1)
                     {
-                        pos += normal0 * 0.026f;
+                        pos += normal * 0.026f;
                     }
                     p.position = pos;
                     p.rotation = j % 2 == 1 ? dir * Quaternion.Euler(0f, 0f, 45f) : dir;
@@ -1379,7 +1379,7 @@ namespace PochitaTrueForm
             float d = Mathf.Clamp01(s.progress);
             // Smoothstep of progress, so the slide eases in and out. Progress 0.5 gives 0.5, and
             // 0.25 gives 0.15625.
-            float dmid = d * d * (3f - 2f * d);
+            float eased = d * d * (3f - 2f * d);
             Vector3 target = anchorPos + anchorRot * s.offset;
             if (!s.isHead && !s.isElbow)
             {
@@ -1389,7 +1389,7 @@ namespace PochitaTrueForm
             Quaternion targetRot = anchorRot * s.grip;
             // Offset back along the anchor's forward axis, shrinking to zero at full deploy. A
             // hand saw starts 0.4 m behind its target, an elbow saw 0.15 m behind.
-            Vector3 retract = anchorRot * Vector3.forward * (s.deployDistance * (1f - dmid));
+            Vector3 retract = anchorRot * Vector3.forward * (s.deployDistance * (1f - eased));
             Vector3 desPos = target - retract;
             // Jumps over 0.45 m, such as a teleport, snap the saw instead of easing it across the
             // gap.
@@ -1928,10 +1928,10 @@ namespace PochitaTrueForm
             {
                 ReleaseChain(i);
             }
-            _stickWas = false;
+            _stickWasDown = false;
         }
 
-        private bool _stickWas;
+        private bool _stickWasDown;
 
         private static bool StickDown(Il2CppHurricaneVR.Framework.Shared.HVRController c)
         {
@@ -1974,18 +1974,18 @@ namespace PochitaTrueForm
             bool any = rt || lf;
             // Fires only on the press edge and only when no chain exists, so at most one chain is
             // out.
-            if (any && !_stickWas && _chains.Count == 0)
+            if (any && !_stickWasDown && _chains.Count == 0)
             {
                 // Right is chosen only when the right stick alone is pressed. Both at once count
                 // as left.
                 FireChain(rt && !lf);
             }
             // Releasing every stick drops all chains.
-            if (!any && _stickWas)
+            if (!any && _stickWasDown)
             {
                 ReleaseChains();
             }
-            _stickWas = any;
+            _stickWasDown = any;
             if (_chains.Count == 0)
             {
                 return;
