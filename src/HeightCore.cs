@@ -137,13 +137,10 @@ namespace PochitaTrueForm
 
                 // The live anchors are read, since they are the ones the physics engine holds
                 // together.
-                Vector3 anchor = j.anchor;
-                Vector3 connA = j.connectedAnchor;
-
-                Vector3 aWorld = j.transform.TransformPoint(anchor);
+                Vector3 aWorld = j.transform.TransformPoint(j.anchor);
                 Vector3 bWorld = j.connectedBody != null
-                    ? j.connectedBody.transform.TransformPoint(connA)
-                    : connA;
+                    ? j.connectedBody.transform.TransformPoint(j.connectedAnchor)
+                    : j.connectedAnchor;
                 float stretch = Vector3.Distance(aWorld, bWorld);
                 string otherName = j.connectedBody != null ? j.connectedBody.name : "world";
                 sb.Append($"{n}->{otherName}={stretch:F3} ");
@@ -411,7 +408,6 @@ namespace PochitaTrueForm
 
         private void ScaleArms(Transform rig, HexaBodyPlayer4 body, float r)
         {
-            var body2 = body;
             int count = 0;
 
             // 1. HVRJointHand — the arm reach controller.
@@ -429,8 +425,8 @@ namespace PochitaTrueForm
                 if (h != null) hands.Add(h);
             // The controller's hands are added if the search under the rig did not find them. The
             // pointer check keeps any hand from being scaled twice.
-            if (body2.LeftHand != null && !hands.Exists(x => x.Pointer == body2.LeftHand.Pointer)) hands.Add(body2.LeftHand);
-            if (body2.RightHand != null && !hands.Exists(x => x.Pointer == body2.RightHand.Pointer)) hands.Add(body2.RightHand);
+            if (body.LeftHand != null && !hands.Exists(x => x.Pointer == body.LeftHand.Pointer)) hands.Add(body.LeftHand);
+            if (body.RightHand != null && !hands.Exists(x => x.Pointer == body.RightHand.Pointer)) hands.Add(body.RightHand);
             foreach (var hand in hands)
             {
                 hand.DistanceThreshold       *= r;
@@ -466,9 +462,8 @@ namespace PochitaTrueForm
                 if (scaled)
                 {
                     // Tighter solver at size.
-                    int mult = 2;
-                    rb.solverIterations = orig.iters * mult;
-                    rb.solverVelocityIterations = orig.vIters * mult;
+                    rb.solverIterations = orig.iters * 2;
+                    rb.solverVelocityIterations = orig.vIters * 2;
                 }
                 else
                 {
@@ -482,10 +477,10 @@ namespace PochitaTrueForm
             }
             // Hands (body.LeftHand / RightHand) carry their own hand rigidbodies
             // that aren't under PhysicalUpperbody.
-            var b2 = Body;
-            if (b2 != null)
+            var b = Body;
+            if (b != null)
             {
-                foreach (var h in new[] { b2.LeftHand, b2.RightHand })
+                foreach (var h in new[] { b.LeftHand, b.RightHand })
                 {
                     if (h == null || h.RigidBody == null) continue;
                     var rb = h.RigidBody;
@@ -496,7 +491,7 @@ namespace PochitaTrueForm
                 }
             }
 
-            Logger.Msg($"Smoothed {n} body bones + hands (interpolate={false}, iterations x{(scaled ? 2 : 1)})");
+            Logger.Msg($"Smoothed {n} body bones + hands (interpolate=False, iterations x{(scaled ? 2 : 1)})");
 
             LogPhysicsSummary(rig);
         }
@@ -601,10 +596,9 @@ namespace PochitaTrueForm
                 if (j == null || !j.gameObject.activeInHierarchy) continue;
                 // The live anchors are read, as in the stretch diagnostic, so a joint the physics
                 // engine holds together reads no stretch.
-                Vector3 aa = j.anchor, cc = j.connectedAnchor;
-                Vector3 a = j.transform.TransformPoint(aa);
+                Vector3 a = j.transform.TransformPoint(j.anchor);
                 // With no connected body, the connected anchor is already a world point.
-                Vector3 b = j.connectedBody != null ? j.connectedBody.transform.TransformPoint(cc) : cc;
+                Vector3 b = j.connectedBody != null ? j.connectedBody.transform.TransformPoint(j.connectedAnchor) : j.connectedAnchor;
                 worst = Mathf.Max(worst, Vector3.Distance(a, b));
             }
             return worst;
@@ -652,9 +646,9 @@ namespace PochitaTrueForm
             if (Mathf.Approximately(Current, 1f)) return;
             var b = Body;
             if (b == null) return;
-            var rig2 = b.transform.parent != null ? b.transform.parent : b.transform;
+            var rig = b.transform.parent != null ? b.transform.parent : b.transform;
             int n = 0;
-            foreach (var j in rig2.GetComponentsInChildren<Joint>(true))
+            foreach (var j in rig.GetComponentsInChildren<Joint>(true))
             {
                 if (j == null) continue;
                 if (OrigAnchors.TryGetValue(j.Pointer, out var orig))
@@ -704,11 +698,11 @@ namespace PochitaTrueForm
         private static HashSet<IntPtr> HexaOwnedJoints(HexaBodyPlayer4 body)
         {
             var set = new HashSet<IntPtr>();
-            void p(Joint j) { if (j != null) set.Add(j.Pointer); }
-            p(body.JointLegTorso); p(body.JointLegBall); p(body.JointHead);
-            p(body._leftArmJoint); p(body._rightArmJoint);
-            if (body.LeftHand != null)  p(body.LeftHand.Joint);
-            if (body.RightHand != null) p(body.RightHand.Joint);
+            void Add(Joint j) { if (j != null) set.Add(j.Pointer); }
+            Add(body.JointLegTorso); Add(body.JointLegBall); Add(body.JointHead);
+            Add(body._leftArmJoint); Add(body._rightArmJoint);
+            if (body.LeftHand != null)  Add(body.LeftHand.Joint);
+            if (body.RightHand != null) Add(body.RightHand.Joint);
             return set;
         }
 
@@ -722,7 +716,7 @@ namespace PochitaTrueForm
         {
             var owned = HexaOwnedJoints(body);
             // Angular drives are left unscaled (exponent 0).
-            var leanScale = Mathf.Pow(r, 0f);
+            var angularScale = Mathf.Pow(r, 0f);
             int n = 0;
             foreach (var j in rig.GetComponentsInChildren<ConfigurableJoint>(true))
             {
@@ -738,12 +732,12 @@ namespace PochitaTrueForm
                 j.xDrive = ScaleDrive(j.xDrive, 1f, r);
                 j.yDrive = ScaleDrive(j.yDrive, 1f, r);
                 j.zDrive = ScaleDrive(j.zDrive, 1f, r);
-                j.angularXDrive = ScaleDrive(j.angularXDrive, leanScale, leanScale);
-                j.angularYZDrive = ScaleDrive(j.angularYZDrive, leanScale, leanScale);
-                j.slerpDrive = ScaleDrive(j.slerpDrive, leanScale, leanScale);
+                j.angularXDrive = ScaleDrive(j.angularXDrive, angularScale, angularScale);
+                j.angularYZDrive = ScaleDrive(j.angularYZDrive, angularScale, angularScale);
+                j.slerpDrive = ScaleDrive(j.slerpDrive, angularScale, angularScale);
                 // Joints with an infinite break force keep it unchanged.
                 if (!float.IsInfinity(j.breakForce))  j.breakForce *= r;
-                if (!float.IsInfinity(j.breakTorque)) j.breakTorque *= leanScale;
+                if (!float.IsInfinity(j.breakTorque)) j.breakTorque *= angularScale;
                 n++;
             }
             Logger.Msg($"Scaled {n} ragdoll joints");
