@@ -24,11 +24,11 @@ namespace PochitaTrueForm
         internal static void CreateEntries(MelonPreferences_Category cat)
         {
             Strength = cat.CreateEntry("StrengthMultiplier", 10f, "Strength x",
-                "Hand force/torque limit and punch force multiplier while big", false, false, null, null);
+                "Hand force/torque limit and punch force multiplier while big");
             Health = cat.CreateEntry("HealthMultiplier", 10f, "Health x",
-                "Damage taken is divided by this while big (= x health)", false, false, null, null);
+                "Damage taken is divided by this while big (= x health)");
             Mass = cat.CreateEntry("MassMultiplier", 4f, "Weight x",
-                "Body mass multiplier while big (leg/head springs are scaled with it so the body doesn't sag)", false, false, null, null);
+                "Body mass multiplier while big (leg/head springs are scaled with it so the body doesn't sag)");
         }
 
         /// <summary>
@@ -125,9 +125,9 @@ namespace PochitaTrueForm
             // than from the last result. MaxForce 500 becomes 5000 at k 10 and returns to 500 at k
             // 1.
             if (!StrengthOrig.ContainsKey(pd.Pointer)) StrengthOrig[pd.Pointer] = (pd.MaxForce, pd.MaxTorque);
-            (float f, float t) r = StrengthOrig[pd.Pointer];
-            pd.MaxForce = r.f * k;
-            pd.MaxTorque = r.t * k;
+            (float f, float t) orig = StrengthOrig[pd.Pointer];
+            pd.MaxForce = orig.f * k;
+            pd.MaxTorque = orig.t * k;
         }
 
         // Scales every hand strength on the rig and the punch force. UpdateStrength makes the handler
@@ -138,9 +138,9 @@ namespace PochitaTrueForm
             float k = Big ? Mathf.Max(0.01f, Strength.Value) : 1f;
             int hands = 0;
             HVRHexaBodyHands[] fhs = rig.GetComponentsInChildren<HVRHexaBodyHands>(true);
-            for (int fsk = 0; fsk < fhs.Length; fsk++)
+            for (int i = 0; i < fhs.Length; i++)
             {
-                HVRHexaBodyHands fh = fhs[fsk];
+                HVRHexaBodyHands fh = fhs[i];
                 if (fh == null) continue;
                 ApplyPd(fh.Strength, k);
                 ApplyPd(fh.OneHandedClimbStrength, k);
@@ -157,9 +157,9 @@ namespace PochitaTrueForm
             }
             int punch = 0;
             PunchForceManager[] pfms = rig.GetComponentsInChildren<PunchForceManager>(true);
-            for (int pim = 0; pim < pfms.Length; pim++)
+            for (int i = 0; i < pfms.Length; i++)
             {
-                PunchForceManager pfm = pfms[pim];
+                PunchForceManager pfm = pfms[i];
                 if (pfm == null) continue;
                 // As with the hand strengths, the first multiplier seen is the base, so k 1
                 // restores it.
@@ -185,7 +185,7 @@ namespace PochitaTrueForm
             // A mag seen for the first time counts as compensated for x1. Each call multiplies its
             // local scale by the old height over the new one: at x2 it goes to 0.5, then at x4 by
             // 2/4 to 0.25, and back at x1 by 4/1 to 1.
-            float was, comp = MagComp.TryGetValue(mag.Pointer, out was) ? was : 1f;
+            float comp = MagComp.TryGetValue(mag.Pointer, out float was) ? was : 1f;
             float now = HeightCore.Current;
             // If the mag is already compensated for this height, it is left alone, so calling this
             // repeatedly never compounds the scale.
@@ -198,15 +198,15 @@ namespace PochitaTrueForm
         internal static void FixPouchMags(Transform rig)
         {
             SpawnMagOnSocketGrab[] sms = rig.GetComponentsInChildren<SpawnMagOnSocketGrab>(true);
-            for (int psk = 0; psk < sms.Length; psk++)
+            for (int i = 0; i < sms.Length; i++)
             {
-                SpawnMagOnSocketGrab sm = sms[psk];
+                SpawnMagOnSocketGrab sm = sms[i];
                 if (sm != null) FixMag(sm.currentlySpawnedMag, rig);
             }
             WristPouchManager[] wps = rig.GetComponentsInChildren<WristPouchManager>(true);
-            for (int wsk = 0; wsk < wps.Length; wsk++)
+            for (int i = 0; i < wps.Length; i++)
             {
-                WristPouchManager wp = wps[wsk];
+                WristPouchManager wp = wps[i];
                 if (wp != null) FixMag(wp.currentlySpawnedAmmo, rig);
             }
         }
