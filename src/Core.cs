@@ -2907,12 +2907,12 @@ namespace PochitaTrueForm
                 return;
             }
             // The starter hangs from the pelvis body. The second path is the fallback rig layout.
-            Transform chest = _rig.Find("HexaBody/PlayerHexaPelvis");
-            if (chest == null)
+            Transform pelvis = _rig.Find("HexaBody/PlayerHexaPelvis");
+            if (pelvis == null)
             {
-                chest = _rig.Find("PhysicalUpperBody2/Body/Pelvis");
+                pelvis = _rig.Find("PhysicalUpperBody2/Body/Pelvis");
             }
-            if (chest == null)
+            if (pelvis == null)
             {
                 return;
             }
@@ -2922,7 +2922,7 @@ namespace PochitaTrueForm
             _starterTried = true;
             try
             {
-                BuildStarter(src, chest);
+                BuildStarter(src, pelvis);
             }
             catch (Exception e)
             {
@@ -2930,11 +2930,11 @@ namespace PochitaTrueForm
             }
         }
 
-        private void BuildStarter(Transform handleSrc, Transform chest)
+        private void BuildStarter(Transform handleSrc, Transform pelvis)
         {
             CacheRigColliders();
             GameObject anchor = new GameObject("DenjiStarterAnchor");
-            anchor.transform.SetParent(chest, false);
+            anchor.transform.SetParent(pelvis, false);
             // Local offset from the pelvis. With the defaults it sits 0.3 m up and 0.15 m out.
             anchor.transform.localPosition = new Vector3(0f, _starterDown.Value, _starterOut.Value);
             anchor.transform.localRotation = Quaternion.identity;
